@@ -80,3 +80,5 @@ public sealed class AlertMonitor
         public DateTime LastRaised = DateTime.MinValue;
     }
 }
+
+public sealed record AlertEntry(DateTime Time, string Title, string Message);

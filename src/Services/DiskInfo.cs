@@ -20,3 +20,6 @@ public sealed record DiskInfo(
     ulong? PowerOnHours,
 
     string? SerialNumber = null);
+
+/// <summary>ATA/SATA dışındaki SSD (Flash) gösterimde SSD ile aynı türdür.</summary>
+public enum DiskKind { Unknown, Hdd, SataSsd, Ssd, NVMe, Flash = Ssd }

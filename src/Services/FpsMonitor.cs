@@ -211,3 +211,5 @@ public sealed class FpsMonitor : IDisposable
     private static readonly TimeSpan Keep = TimeSpan.FromSeconds(2);
     private static readonly TimeSpan Stale = TimeSpan.FromSeconds(3);
 }
+
+public enum FpsStatus { NotStarted, Running, NotElevated, AlreadyRunning, Failed }

@@ -17,7 +17,9 @@ public sealed record SpeedSample(string Phase, double Value);
 /// </summary>
 public static class SpeedTest
 {
-    const string BaseUrl = "https://speed.cloudflare.com";
+    /// <summary>Sunucunun adresi; SISTEMIZLEYICI_SPEEDTEST_URL bir çalıştırmayı başka sunucuya yöneltir.</summary>
+    static string BaseUrl =>
+        Environment.GetEnvironmentVariable("SISTEMIZLEYICI_SPEEDTEST_URL")?.TrimEnd('/') ?? "https://speed.cloudflare.com";
     /// <summary>Her faz en az bu kadar sürer; uzun süreli ortalama seyri yansıtır.</summary>
     static readonly TimeSpan PhaseDuration = TimeSpan.FromSeconds(10);
     /// <summary>Bu süre dolunca ölçüm başlar; el sıkışma ve soğuk başlangıç dışarıda kalır.</summary>
@@ -93,14 +95,14 @@ public static class SpeedTest
                     server = ray[(ray.LastIndexOf('-') + 1)..];
             }
         }
+        double jitter = 0;
+        // Gaps between neighbours are summed in the order the requests were made. For timings
+        // 20, 29, 20, 29… ms that is 9 ms.
+        for (int i = 1; i < times.Count; i++)
+            jitter += Math.Abs(times[i] - times[i - 1]);
         times.Sort();
         // With ten sorted timings this takes index 5, the upper of the two middle values.
         double ping = times[times.Count / 2];
-        double jitter = 0;
-        // The list is sorted, so the sum of neighbour gaps comes to max minus min. For timings
-        // 20..29 ms that is 9 / 9 = 1 ms.
-        for (int i = 1; i < times.Count; i++)
-            jitter += Math.Abs(times[i] - times[i - 1]);
         return (ping, jitter / (times.Count - 1), server);
     }
 

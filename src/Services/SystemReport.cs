@@ -114,15 +114,17 @@ public static class SystemReport
             var speeds = hw.Modules.Select(m => m.ConfiguredSpeedMts ?? m.SpeedMts)
                                     .OfType<int>().Distinct().ToList();
             var kind = hw.Modules.Select(m => m.Type).OfType<string>().FirstOrDefault() ?? "";
+            // Modules with size 0 are empty slots: they are neither counted nor listed.
+            var modules = hw.Modules.Where(m => m.SizeBytes > 0).ToList();
             // Trim drops the trailing space when no type is known. For example, 34,359,738,368
             // bytes with two DDR4 modules at 3200 gives "32 GB DDR4 3200 MT/s (2 modül)".
             memory = $"{totalBytes / 1024.0 / 1024 / 1024:0.#} GB {kind}".Trim()
                    + (speeds.Count == 1 ? $" {speeds[0]} MT/s" : "")
-                   + (hw.Modules.Count > 0 ? $" ({hw.Modules.Count} modül)" : "");
+                   + (modules.Count > 0 ? $" ({modules.Count} modül)" : "");
             Section(b, "Bellek");
             Row(b, "Toplam", memory);
-            Row(b, "Yuva", hw.SlotCount is { } slots ? $"{hw.Modules.Count} / {slots} dolu" : null);
-            foreach (var m in hw.Modules)
+            Row(b, "Yuva", hw.SlotCount is { } slots ? $"{modules.Count} / {slots} dolu" : null);
+            foreach (var m in modules)
             {
                 var size = $"{m.SizeBytes / 1024.0 / 1024 / 1024:0.#} GB";
                 var speed = (m.ConfiguredSpeedMts ?? m.SpeedMts) is { } mt ? $"{mt} MT/s" : "";

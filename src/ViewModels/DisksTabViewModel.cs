@@ -26,7 +26,7 @@ public sealed class DisksTabViewModel : TabViewModelBase
         var names = PinCatalog.DiskNames(disks);
         // Names are matched to disks by index, so DiskNames must return one entry per disk, in the
         // same order.
-        Disks = disks.Select((d, i) => ToCard(d, names[i].Key)).ToList();
+        Disks = disks.Select((d, i) => ToCard(d, names[i].StableKey)).ToList();
         Message = Disks.Count == 0 ? "Disk bulunamadı." : "";
         Refresh();
     }

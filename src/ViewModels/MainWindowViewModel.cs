@@ -78,7 +78,7 @@ public sealed class StartupItemViewModel : INotifyPropertyChanged
     {
         get
         {
-            var path = _entry.LocationPath;
+            var path = _entry.TargetPath;
             if (string.IsNullOrEmpty(path))
             {
                 return null;

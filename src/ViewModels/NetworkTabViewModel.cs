@@ -20,6 +20,9 @@ public sealed class NetworkTabViewModel : TabViewModelBase
     /// <summary>Tablonun neden boş olduğunu (veya ölçüm sırasını) anlatan mesaj; veri varken boştur.</summary>
     public string AppMessage { get; private set; } = "Ölçüm başlatılıyor…";
 
+    /// <summary>Sekmedeki hız testi.</summary>
+    public SpeedTestViewModel Speed { get; } = new();
+
     public NetworkTabViewModel(PinBoard pins) : base(pins) { }
 
     public void Apply(NetworkTotals net)
