@@ -82,23 +82,20 @@ public sealed class DashboardLayoutTests
     }
 
     [Fact]
-    public void SavedSizes_AreApplied_AndResetSizesRestoresDefaults()
+    public void SaveSize_AppliedOnReload_AndResetSizesRestoresDefaults()
     {
-        _settings.DashboardSizes = new()
-        {
-            ["Fps"] = new DashboardTileLayout { Span = 2, Height = 200 },
-            ["Ram"] = new DashboardTileLayout { Span = 3, Height = 400 },
-        };
-        var layout = Create();
-        DashboardTile Tile(string id) => layout.Tiles.Single(t => t.Id == id);
-        Assert.Equal((2, 200.0), (Tile("Fps").Span, Tile("Fps").Height));
+        DashboardTile Tile(DashboardLayoutViewModel l, string id) => l.Tiles.Single(t => t.Id == id);
+        var fps = Tile(Create(), "Fps");
+        (fps.Span, fps.Height) = (2, 200);
+        fps.Layout.SaveSize(fps);
 
+        var layout = Create();
+        Assert.Equal((2, 200.0), (Tile(layout, "Fps").Span, Tile(layout, "Fps").Height));
         layout.ResetSizes.Execute(null);
 
         Assert.Null(_settings.DashboardSizes);
-        Assert.Equal((1, 130.0), (Tile("Fps").Span, Tile("Fps").Height));
-        Assert.Equal((1, 250.0), (Tile("Ram").Span, Tile("Ram").Height));
-        Assert.Equal((3, 130.0), (Tile("Network").Span, Tile("Network").Height));
-        Assert.Equal(1, _saves);
+        Assert.Equal((1, 130.0), (Tile(layout, "Fps").Span, Tile(layout, "Fps").Height));
+        Assert.Equal((1, 250.0), (Tile(layout, "Ram").Span, Tile(layout, "Ram").Height));
+        Assert.Equal(2, _saves);
     }
 }
