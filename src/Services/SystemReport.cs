@@ -109,13 +109,13 @@ public static class SystemReport
             var hw = MemoryMonitor.ReadHardware();
             // Installed capacity is preferred, and usable memory is only a fallback.
             var totalBytes = hw.InstalledBytes ?? hw.UsableBytes;
-            // The speed is shown only when every module reports the same value. Mixed speeds leave
-            // it out of the summary, but each module row still shows its own.
-            var speeds = hw.Modules.Select(m => m.ConfiguredSpeedMts ?? m.SpeedMts)
-                                    .OfType<int>().Distinct().ToList();
-            var kind = hw.Modules.Select(m => m.Type).OfType<string>().FirstOrDefault() ?? "";
             // Modules with size 0 are empty slots: they are neither counted nor listed.
             var modules = hw.Modules.Where(m => m.SizeBytes > 0).ToList();
+            // The speed is shown only when every module reports the same value. Mixed speeds leave
+            // it out of the summary, but each module row still shows its own.
+            var speeds = modules.Select(m => m.ConfiguredSpeedMts ?? m.SpeedMts)
+                                    .OfType<int>().Distinct().ToList();
+            var kind = modules.Select(m => m.Type).OfType<string>().FirstOrDefault() ?? "";
             // Trim drops the trailing space when no type is known. For example, 34,359,738,368
             // bytes with two DDR4 modules at 3200 gives "32 GB DDR4 3200 MT/s (2 modül)".
             memory = $"{totalBytes / 1024.0 / 1024 / 1024:0.#} GB {kind}".Trim()
