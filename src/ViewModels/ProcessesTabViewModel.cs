@@ -46,9 +46,9 @@ public sealed class ProcessesTabViewModel : INotifyPropertyChanged
         View.LiveSortingProperties.Add(nameof(ProcessRow.Threads));
         // An empty search shows every row. Otherwise a row matches on a case-insensitive name
         // substring or a PID prefix; for example, "12" matches PID 1234.
-        View.Filter = o => _search.Length == 0
-            || ((ProcessRow)o).Name.Contains(_search, StringComparison.OrdinalIgnoreCase)
-            || ((ProcessRow)o).Pid.ToString().StartsWith(_search, StringComparison.Ordinal);
+        View.Filter = o => _search.Trim() is var q && (q.Length == 0
+            || ((ProcessRow)o).Name.Contains(q, StringComparison.OrdinalIgnoreCase)
+            || ((ProcessRow)o).Pid.ToString().StartsWith(q, StringComparison.Ordinal));
 
         _timer.Tick += async (_, _) => await RefreshAsync();
 
@@ -167,7 +167,7 @@ public sealed class ProcessesTabViewModel : INotifyPropertyChanged
         get => _search;
         set
         {
-            _search = value.Trim();
+            _search = value;
             // The filter reads _search, so the view has to be told to re-evaluate it.
             View.Refresh();
             OnPropertyChanged();

@@ -46,18 +46,19 @@ public sealed class SpeedTestViewModel : INotifyPropertyChanged
         CommandManager.InvalidateRequerySuggested();
         try
         {
-            // Progress<T> raporları arayüz iş parçacığına geri getirir.
-            var r = await SpeedTest.RunAsync(
-                new Progress<double>(p => { Progress = p; Changed(); }),
-                new Progress<string>(t => { LiveText = t; Changed(); }),
-                new Progress<SpeedSample>(s =>
-                {
-                    Phase = s.Phase;
-                    // Gecikme fazındaki değer milisaniyedir; hız göstergesi sıfırda bekler.
-                    GaugeValue = s.Phase == "Gecikme" ? 0 : NetworkMonitor.ToChartUnit(s.Value);
-                    Changed();
-                }),
-                _cts.Token);
+            // Progress<T> burada, arayüz iş parçacığında kurulur; test iş parçacığı havuzunda koşsa da
+            // raporları arayüz iş parçacığına geri getirir.
+            var progress = new Progress<double>(p => { Progress = p; Changed(); });
+            var live = new Progress<string>(t => { LiveText = t; Changed(); });
+            var sample = new Progress<SpeedSample>(s =>
+            {
+                Phase = s.Phase;
+                // Gecikme fazındaki değer milisaniyedir; hız göstergesi sıfırda bekler.
+                GaugeValue = s.Phase == "Gecikme" ? 0 : NetworkMonitor.ToChartUnit(s.Value);
+                Changed();
+            });
+            var token = _cts.Token;
+            var r = await Task.Run(() => SpeedTest.RunAsync(progress, live, sample, token));
             Ping = $"{r.PingMs:0} ms";
             Jitter = $"{r.JitterMs:0.0} ms";
             Download = NetworkMonitor.FormatRate(r.DownBytesPerSec);
@@ -85,7 +86,8 @@ public sealed class SpeedTestViewModel : INotifyPropertyChanged
         }
     }
 
-    private void Changed() => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(string.Empty));
+    /// <summary>Birim değişince de çağrılır: göstergenin birimi NetworkMonitor'dan okunur.</summary>
+    public void Changed() => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(string.Empty));
 
     public event PropertyChangedEventHandler? PropertyChanged;
 }
