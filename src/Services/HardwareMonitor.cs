@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 using LibreHardwareMonitor.Hardware;
 
 namespace SistemIzleyici.Services;
@@ -35,8 +36,7 @@ public sealed class HardwareMonitor : IDisposable
         IsCpuEnabled = true, IsGpuEnabled = true, IsMemoryEnabled = true, IsMotherboardEnabled = true,
     };
     private readonly object _lock = new();
-
-    public HardwareMonitor() => _computer.Open();
+    private bool _opened;
 
     /// <summary>PawnIO sürücü hizmeti kurulu mu (anakart sensör yongası onunla okunur).</summary>
     public static bool IsPawnIOInstalled()
@@ -49,6 +49,13 @@ public sealed class HardwareMonitor : IDisposable
     {
         lock (_lock)
         {
+            // Kütüphane sürücüsünü yükleyip donanımı yoklar; bu yüzden kurucuda değil, arka plandaki ilk Read'de açılır.
+            if (!_opened)
+            {
+                _computer.Open();
+                _opened = true;
+            }
+
             foreach (var hw in _computer.Hardware)
             {
                 hw.Update();
@@ -57,16 +64,22 @@ public sealed class HardwareMonitor : IDisposable
 
             var all = _computer.Hardware;
             var cpu = all.FirstOrDefault(h => h.HardwareType == HardwareType.Cpu);
-            var gpu = all.FirstOrDefault(h => h.HardwareType is HardwareType.GpuNvidia or HardwareType.GpuAmd or HardwareType.GpuIntel);
-            var ram = all.FirstOrDefault(h => h.HardwareType == HardwareType.Memory);
+            // Tümleşik ve ayrı kart birlikteyse belleği en büyük olan; hiçbiri bellek vermezse ilki (sıralama kararlı).
+            var gpu = all.Where(h => h.HardwareType is HardwareType.GpuNvidia or HardwareType.GpuAmd or HardwareType.GpuIntel)
+                .OrderByDescending(h => Value(h, SensorType.SmallData, "GPU Memory Total")).FirstOrDefault();
+            // Kütüphane "Virtual Memory" (kaydedilen bellek) aygıtını da listeler; RAM öteki aygıttır.
+            var ram = all.FirstOrDefault(h => h.HardwareType == HardwareType.Memory && h.Name != "Virtual Memory");
             var board = all.FirstOrDefault(h => h.HardwareType == HardwareType.Motherboard);
 
-            // Intel "CPU Package", AMD "Package" / "Core (Tctl/Tdie)". Per-thread loads are every load
-            // but the total and the max; per-core clocks every clock but "Bus Speed".
-            var cpuTemp = Value(cpu, SensorType.Temperature, "CPU Package") ?? Value(cpu, SensorType.Temperature, "Core (Tctl/Tdie)");
+            // Intel "CPU Package", AMD "Package" / "Core (Tctl/Tdie)", or "Core (Tdie)" where a Tctl offset
+            // splits the two. Per-core clocks are the clocks named for one core ("CPU Core #n", "Core #n",
+            // "P-Core #n", "E-Core #n"), without averages, "(Effective)" or "Fabric"; per-thread loads the
+            // loads named for one core or thread, without "GFX" and the like.
+            var cpuTemp = Value(cpu, SensorType.Temperature, "CPU Package") ?? Value(cpu, SensorType.Temperature, "Core (Tctl/Tdie)")
+                ?? Value(cpu, SensorType.Temperature, "Core (Tdie)");
             var cpuDetails = new CpuDetails(
-                Sensors(cpu, SensorType.Clock).Where(s => s.Name != "Bus Speed").Select(s => s.Value).ToList(),
-                Sensors(cpu, SensorType.Load).Where(s => s.Name is not ("CPU Total" or "CPU Core Max")).Select(s => s.Value).ToList(),
+                Sensors(cpu, SensorType.Clock).Where(s => Regex.IsMatch(s.Name, @"^(CPU |P-|E-)?Core #\d+$")).Select(s => s.Value).ToList(),
+                Sensors(cpu, SensorType.Load).Where(s => Regex.IsMatch(s.Name, @"^CPU Core #\d+( Thread #\d+)?$")).Select(s => s.Value).ToList(),
                 Value(cpu, SensorType.Power, "CPU Package") ?? Value(cpu, SensorType.Power, "Package"));
 
             // Fan hızı (Fan, RPM) ve fan gücü (Control, %) aynı adla gelir; ikisi tek satırda birleşir.

@@ -5,11 +5,12 @@ namespace SistemIzleyici.Services;
 
 /// <summary>
 /// SMBIOS Tip 9'un PCI adresindeki aygıt yuvanın portudur; yuvaya takılı olanlar aygıt ağacında
-/// onun çocuklarıdır (CfgMgr32).
+/// onun çocuklarıdır (CfgMgr32). Kendi PCIe anahtarı olan kartlarda çocuk bir PCI-PCI köprüsüdür; o zaman
+/// köprünün altındakiler listelenir.
 /// </summary>
 public static class PciDevices
 {
-    private const uint DeviceDesc = 0x01, FriendlyName = 0x0D, BusNumber = 0x16, EnumeratorName = 0x17, Address = 0x1D;
+    private const uint DeviceDesc = 0x01, CompatibleIds = 0x03, FriendlyName = 0x0D, BusNumber = 0x16, EnumeratorName = 0x17, Address = 0x1D;
 
     /// <param name="addresses">Veri yolu ve Tip 9'un aygıt/işlev baytı (aygıt 7–3. bitler, işlev 2–0.)</param>
     public static Dictionary<(int Bus, int Device), IReadOnlyList<string>> Describe(IEnumerable<(int Bus, int Device)> addresses)
@@ -29,11 +30,15 @@ public static class PciDevices
             {
                 var key = ((int)bus, (int)((address >> 16) << 3 | address & 7));
                 if (wanted.Contains(key))
-                    result[key] = children.Select(c => Text(c, FriendlyName) ?? Text(c, DeviceDesc)).OfType<string>().ToList();
+                    result[key] = Below(children).Select(c => Text(c, FriendlyName) ?? Text(c, DeviceDesc)).OfType<string>().ToList();
             }
         }
         return result;
     }
+
+    /// <summary>Aygıtlar; PCI-PCI köprüsü (sınıf 06-04) olanın yerine altındakiler.</summary>
+    private static IEnumerable<uint> Below(IEnumerable<uint> devices) => devices.SelectMany(d =>
+        Text(d, CompatibleIds)?.Split('\0').Contains(@"PCI\CC_0604") == true ? Below(Children(d)) : [d]);
 
     private static List<uint> Children(uint dev)
     {

@@ -185,7 +185,17 @@ public static class ProcessDetails
             {
                 TcpState.Listen => "Dinleniyor",
                 TcpState.Established => "Kurulu",
-                var other => other.ToString(),
+                TcpState.Closed => "Kapalı",
+                TcpState.SynSent => "SYN gönderildi",
+                TcpState.SynReceived => "SYN alındı",
+                TcpState.FinWait1 => "FIN bekleniyor (1)",
+                TcpState.FinWait2 => "FIN bekleniyor (2)",
+                TcpState.CloseWait => "Kapanış bekleniyor",
+                TcpState.Closing => "Kapanıyor",
+                TcpState.LastAck => "Son onay bekleniyor",
+                TcpState.TimeWait => "Zaman aşımı bekleniyor",
+                TcpState.DeleteTcb => "Siliniyor",
+                _ => "Bilinmiyor",
             });
             ((TcpState)state == TcpState.Listen ? listening : connections).Add(entry);
         }

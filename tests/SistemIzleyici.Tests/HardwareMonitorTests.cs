@@ -65,6 +65,42 @@ public class HardwareMonitorTests
     }
 
     [Fact]
+    public void Read_takes_total_memory_single_core_sensors_largest_gpu_and_tdie_in_the_real_library_layout()
+    {
+        Computer.Attached.Clear();
+        Computer.Attached.AddRange(
+        [
+            new Hardware(HardwareType.Cpu, "AMD Ryzen 7 2700X",
+            [
+                S(SensorType.Load, "CPU Total", 25), S(SensorType.Load, "CPU Core #1 Thread #1", 20),
+                S(SensorType.Load, "CPU Core #1 Thread #2", 30), S(SensorType.Load, "CPU Core Max", 30),
+                S(SensorType.Load, "GFX", 90), S(SensorType.Clock, "Cores (Average)", 4000),
+                S(SensorType.Clock, "Cores (Average Effective)", 3000), S(SensorType.Clock, "Core #1", 4200),
+                S(SensorType.Clock, "Core #1 (Effective)", 3100), S(SensorType.Clock, "Core #2", 4100),
+                S(SensorType.Clock, "Fabric", 1800), S(SensorType.Clock, "Bus Speed", 100),
+                S(SensorType.Temperature, "Core (Tctl)", 80), S(SensorType.Temperature, "Core (Tdie)", 70),
+            ]),
+            new Hardware(HardwareType.GpuAmd, "AMD Radeon(TM) Graphics",
+                [S(SensorType.Load, "GPU Core", 5), S(SensorType.SmallData, "GPU Memory Total", 512)]),
+            new Hardware(HardwareType.GpuAmd, "AMD Radeon RX 7800 XT",
+                [S(SensorType.Load, "GPU Core", 60), S(SensorType.SmallData, "GPU Memory Total", 16368)]),
+            new Hardware(HardwareType.Memory, "Virtual Memory",
+                [S(SensorType.Data, "Memory Used", 40), S(SensorType.Data, "Memory Available", 30)]),
+            new Hardware(HardwareType.Memory, "Total Memory",
+                [S(SensorType.Data, "Memory Used", 12), S(SensorType.Data, "Memory Available", 20)]),
+        ]);
+        using var monitor = new HardwareMonitor();
+
+        var s = monitor.Read();
+
+        Assert.Equal((12f, 32f), (s.RamUsedGb, s.RamTotalGb));
+        Assert.Equal([4200f, 4100f], s.Cpu!.CoreClocksMhz);
+        Assert.Equal([20f, 30f], s.Cpu.ThreadLoads);
+        Assert.Equal(("AMD Radeon RX 7800 XT", 60f), (s.GpuName, s.GpuLoad));
+        Assert.Equal(70f, s.CpuTemp);
+    }
+
+    [Fact]
     public void Read_without_gpu_gives_not_found_name_and_empty_details()
     {
         Computer.Attached.Clear();
