@@ -257,11 +257,11 @@ public sealed class MetricHistory
         Ram.Push(s is { RamUsedGb: { } used, RamTotalGb: { } total } && total > 0
             ? used / total * 100f : null, timestamp);
 
-        CpuClock.Push(s?.Cpu.CoreClocksMhz.Max(), timestamp);
-        CpuPower.Push(s?.Cpu.PackagePowerW, timestamp);
-        GpuPower.Push(s?.Gpu.PowerW, timestamp);
-        GpuClock.Push(s?.Gpu.CoreClockMhz, timestamp);
-        GpuMemClock.Push(s?.Gpu.MemoryClockMhz, timestamp);
+        CpuClock.Push(s?.Cpu?.CoreClocksMhz.Max(), timestamp);
+        CpuPower.Push(s?.Cpu?.PackagePowerW, timestamp);
+        GpuPower.Push(s?.Gpu?.PowerW, timestamp);
+        GpuClock.Push(s?.Gpu?.CoreClockMhz, timestamp);
+        GpuMemClock.Push(s?.Gpu?.MemoryClockMhz, timestamp);
         Vram.Push(s?.Gpu is { VramUsedMb: { } vused, VramTotalMb: { } vtotal } && vtotal > 0
             ? vused / vtotal * 100f : null, timestamp);
 

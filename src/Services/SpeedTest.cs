@@ -171,16 +171,18 @@ public static class SpeedTest
     /// <summary>Akışı sonsuz döngüde doldurur; faz iptal edilince biter.</summary>
     static async Task RunWorker(Worker worker, Action<long> count, CancellationToken token)
     {
-        try
+        // Each call makes one request, and the loop keeps the stream busy until the phase
+        // ends.
+        while (!token.IsCancellationRequested)
         {
-            // Each call makes one request, and the loop keeps the stream busy until the phase
-            // ends.
-            while (!token.IsCancellationRequested)
+            try
+            {
                 await worker(count, token);
-        }
-        catch (Exception ex) when (ex is OperationCanceledException or HttpRequestException or IOException)
-        {
-            // faz bitti ya da ağ koptu; sessizce çık
+            }
+            catch (Exception ex) when (ex is OperationCanceledException or HttpRequestException or IOException)
+            {
+                // faz bitti ya da bu istek düştü; akış sonraki istekle sürer
+            }
         }
     }
 

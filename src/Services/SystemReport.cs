@@ -74,7 +74,7 @@ public static class SystemReport
         Section(b, "Ekran kartı");
         Row(b, "Model", gpu);
         // VRAM is in MB. For example, 8192 prints "8 GB" and 12800 prints "12.5 GB".
-        Row(b, "VRAM", snapshot?.Gpu.VramTotalMb is { } vram ? $"{vram / 1024f:0.#} GB" : null);
+        Row(b, "VRAM", snapshot?.Gpu?.VramTotalMb is { } vram ? $"{vram / 1024f:0.#} GB" : null);
         Row(b, "Sürücü", driver);
         if (gpuNote is not null) Row(b, "Not", gpuNote);
 

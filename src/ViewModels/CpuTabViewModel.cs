@@ -31,11 +31,11 @@ public sealed class CpuTabViewModel : TabViewModelBase
         LoadValue = s.CpuLoad ?? 0;
         Temperature = Temp(s.CpuTemp);
         TemperatureBrush = MainViewModel.TempBrush(s.CpuTemp);
-        Power = Watts(cpu.PackagePowerW);
-        MaxClock = Mhz(cpu.CoreClocksMhz.Max());
+        Power = Watts(cpu?.PackagePowerW);
+        MaxClock = Mhz(cpu?.CoreClocksMhz.Max());
         // Pins are numbered from 1 by list position, as PinCatalog resolves them.
-        Cores = cpu.CoreClocksMhz.Select((c, i) => new CpuRow($"Çekirdek {i + 1}", Mhz(c), Pins[PinCatalog.CoreClock(i + 1)])).ToList();
-        Threads = cpu.ThreadLoads.Select((l, i) => new CpuRow($"İş parçacığı {i + 1}", Percent(l), Pins[PinCatalog.ThreadLoad(i + 1)])).ToList();
+        Cores = (cpu?.CoreClocksMhz ?? []).Select((c, i) => new CpuRow($"Çekirdek {i + 1}", Mhz(c), Pins[PinCatalog.CoreClock(i + 1)])).ToList();
+        Threads = (cpu?.ThreadLoads ?? []).Select((l, i) => new CpuRow($"İş parçacığı {i + 1}", Percent(l), Pins[PinCatalog.ThreadLoad(i + 1)])).ToList();
         Refresh();
     }
 }

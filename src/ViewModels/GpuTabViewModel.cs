@@ -38,12 +38,12 @@ public sealed class GpuTabViewModel : TabViewModelBase
         if (!_staticRead && s.GpuName != "GPU bulunamadı")
         {
             Model = s.GpuName;
-            VramTotal = gpu.VramTotalMb is { } vt ? $"{vt:N0} MB" : "—";
+            VramTotal = gpu?.VramTotalMb is { } vt ? $"{vt:N0} MB" : "—";
             DriverVersion = SystemInfo.GpuDriverVersion(s.GpuName) ?? "—";
             _staticRead = true;
         }
-        CoreClock = Mhz(gpu.CoreClockMhz);
-        MemoryClock = Mhz(gpu.MemoryClockMhz);
+        CoreClock = Mhz(gpu?.CoreClockMhz);
+        MemoryClock = Mhz(gpu?.MemoryClockMhz);
         Load = Percent(s.GpuLoad);
         // An unknown load drives the gauge as 0.
         LoadValue = s.GpuLoad ?? 0;
@@ -61,12 +61,12 @@ public sealed class GpuTabViewModel : TabViewModelBase
         }
         Temperature = Temp(s.GpuTemp);
         TemperatureBrush = MainViewModel.TempBrush(s.GpuTemp);
-        HotSpot = Temp(gpu.HotSpotTemp);
-        HotSpotBrush = MainViewModel.TempBrush(gpu.HotSpotTemp);
-        Power = Watts(gpu.PowerW);
+        HotSpot = Temp(gpu?.HotSpotTemp);
+        HotSpotBrush = MainViewModel.TempBrush(gpu?.HotSpotTemp);
+        Power = Watts(gpu?.PowerW);
         // Fan pins are numbered from 1 by list position, so a fan keeps its pin only while the fan
         // order stays the same.
-        Fans = gpu.Fans.Select((f, i) => new FanRow(FormatFan(f), Pins[PinCatalog.Fan(i + 1)])).ToList();
+        Fans = (gpu?.Fans ?? []).Select((f, i) => new FanRow(FormatFan(f), Pins[PinCatalog.Fan(i + 1)])).ToList();
         Refresh();
     }
 

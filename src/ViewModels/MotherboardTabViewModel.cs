@@ -68,7 +68,7 @@ public sealed class MotherboardTabViewModel : TabViewModelBase
             LoadInfo();
         }
         // A null snapshot clears the sensors, so the live lists empty.
-        _sensors = snapshot?.Board.Sensors ?? [];
+        _sensors = snapshot?.Board?.Sensors ?? [];
         // Dönen fan "gerçek fan" sayılır; sonraki turlarda durursa da listede kalır.
         foreach (var s in _sensors)
             if (s.Kind == BoardSensorKind.Fan && s.Value > 0) _spinningFans.Add(Key(s));

@@ -41,13 +41,13 @@ public static class PinCatalog
             case "GpuLoad": return Row(id, "GPU UTIL", hw?.GpuLoad, "0", "%", 100);
             case "GpuTemp": return TempRow(id, "GPU TEMP", hw?.GpuTemp);
             case "RamUsed": return Row(id, "RAM UTIL", hw?.RamUsedGb, "0.0", "GB", 999.9);
-            case "CpuPower": return Row(id, "CPU POWER", hw?.Cpu.PackagePowerW, "0.0", "W", 999.9);
-            case "CpuMaxClock": return Row(id, "CPU CLK", hw?.Cpu.CoreClocksMhz.Max(), "0", "MHz", 9999);
-            case "GpuCoreClock": return Row(id, "GPU CLK", hw?.Gpu.CoreClockMhz, "0", "MHz", 9999);
-            case "GpuMemClock": return Row(id, "GPU MEM CLK", hw?.Gpu.MemoryClockMhz, "0", "MHz", 99999);
-            case "GpuVram": return Row(id, "VRAM", hw is null ? null : hw.Gpu.VramUsedMb / 1024f, "0.0", "GB", 99.9);
-            case "GpuHotspot": return TempRow(id, "GPU HOTSPOT", hw?.Gpu.HotSpotTemp);
-            case "GpuPower": return Row(id, "GPU POWER", hw?.Gpu.PowerW, "0.0", "W", 999.9);
+            case "CpuPower": return Row(id, "CPU POWER", hw?.Cpu?.PackagePowerW, "0.0", "W", 999.9);
+            case "CpuMaxClock": return Row(id, "CPU CLK", hw?.Cpu?.CoreClocksMhz.Max(), "0", "MHz", 9999);
+            case "GpuCoreClock": return Row(id, "GPU CLK", hw?.Gpu?.CoreClockMhz, "0", "MHz", 9999);
+            case "GpuMemClock": return Row(id, "GPU MEM CLK", hw?.Gpu?.MemoryClockMhz, "0", "MHz", 99999);
+            case "GpuVram": return Row(id, "VRAM", hw is null ? null : hw.Gpu?.VramUsedMb / 1024f, "0.0", "GB", 99.9);
+            case "GpuHotspot": return TempRow(id, "GPU HOTSPOT", hw?.Gpu?.HotSpotTemp);
+            case "GpuPower": return Row(id, "GPU POWER", hw?.Gpu?.PowerW, "0.0", "W", 999.9);
         }
         if (id.StartsWith(DiskPrefix, StringComparison.Ordinal))
             return ResolveDisk(id, src.Disks);
@@ -55,13 +55,13 @@ public static class PinCatalog
         if (hw is null) return null;
         // Indexes in ids are 1-based; Number rejects 0, and the Count check keeps index ci - 1
         // inside the list.
-        if (Number(id, "CpuCore", "Clock") is { } ci && ci <= hw.Cpu.CoreClocksMhz.Count)
+        if (Number(id, "CpuCore", "Clock") is { } ci && ci <= hw.Cpu?.CoreClocksMhz.Count)
             return Row(id, $"CORE {ci} CLK", hw.Cpu.CoreClocksMhz[ci - 1], "0", "MHz", 9999);
-        if (Number(id, "CpuThread", "Load") is { } ti && ti <= hw.Cpu.ThreadLoads.Count)
+        if (Number(id, "CpuThread", "Load") is { } ti && ti <= hw.Cpu?.ThreadLoads.Count)
             return Row(id, $"THREAD {ti} UTIL", hw.Cpu.ThreadLoads[ti - 1], "0", "%", 100);
         // The suffix is empty, so everything after "GpuFan" must parse as the number. RPM is shown
         // when present, and percent is the fallback.
-        if (Number(id, "GpuFan", "") is { } gi && gi <= hw.Gpu.Fans.Count)
+        if (Number(id, "GpuFan", "") is { } gi && gi <= hw.Gpu?.Fans.Count)
         {
             var fan = hw.Gpu.Fans[gi - 1];
             return fan.Rpm is null

@@ -75,6 +75,7 @@ public sealed class StartupTabViewModel : INotifyPropertyChanged
             foreach (var e in items.OrderBy(e => e.DisplayName, StringComparer.CurrentCultureIgnoreCase))
                 Items.Add(new StartupItemViewModel(e, this));
             UpdateSummary();
+            Message = null;
         }
         catch (Exception ex)
         {

@@ -52,6 +52,44 @@ public sealed class SpeedTestTests : IDisposable
     }
 
     [Fact]
+    public async Task RunAsync_FailedRequest_StreamGoesOnWithTheNext()
+    {
+        // A server of the test's own that answers every other transfer with 503.
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var listener = new HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        int transfers = 0;
+        _ = Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                var context = await listener.GetContextAsync();
+                _ = Task.Run(async () =>
+                {
+                    await context.Request.InputStream.CopyToAsync(Stream.Null);
+                    long left = long.Parse(context.Request.QueryString["bytes"] ?? "1");
+                    if (left > 0 && Interlocked.Increment(ref transfers) % 2 == 1) context.Response.StatusCode = 503;
+                    else if (context.Request.HttpMethod == "GET")
+                        for (context.Response.ContentLength64 = left; left > 0; left -= 65536)
+                            await context.Response.OutputStream.WriteAsync(new byte[Math.Min(left, 65536)]);
+                    context.Response.Close();
+                });
+            }
+        });
+        Environment.SetEnvironmentVariable("SISTEMIZLEYICI_SPEEDTEST_URL", $"http://127.0.0.1:{port}");
+
+        var result = await SpeedTest.RunAsync(new Sink<double>(_ => { }), new Sink<string>(_ => { }),
+            new Sink<SpeedSample>(_ => { }), CancellationToken.None);
+
+        Assert.True(result.DownBytesPerSec > 0);
+        Assert.True(result.UpBytesPerSec > 0);
+    }
+
+    [Fact]
     public async Task RunAsync_CancelledToken_Throws()
     {
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(3));
