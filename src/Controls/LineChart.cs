@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Media;
 using SistemIzleyici.Services;
-using WmPen = System.Windows.Media.Pen;
 
 namespace SistemIzleyici.Controls;
 
@@ -26,8 +25,8 @@ public sealed class LineChart : FrameworkElement
     private static readonly Brush GridBrush = Frozen(Color.FromRgb(0x21, 0x2D, 0x3D));
     private static readonly Brush LabelBrush = Frozen(Color.FromRgb(0xA2, 0xB3, 0xC9));
     private static readonly Brush ValueBrush = Frozen(Color.FromRgb(0xED, 0xF3, 0xFB));
-    private static readonly WmPen GridPen = FrozenPen(GridBrush, 1);
-    private static readonly WmPen FramePen = FrozenPen(Frozen(Color.FromRgb(0x35, 0x45, 0x59)), 1);
+    private static readonly Pen GridPen = FrozenPen(GridBrush, 1);
+    private static readonly Pen FramePen = FrozenPen(Frozen(Color.FromRgb(0x35, 0x45, 0x59)), 1);
     private static readonly FontFamily ChartFont = new("Segoe UI Variable, Segoe UI");
     private static readonly Typeface Face = new(ChartFont, FontStyles.Normal, FontWeights.Normal, FontStretches.Normal);
     private static readonly Typeface FaceBold = new(ChartFont, FontStyles.Normal, FontWeights.SemiBold, FontStretches.Normal);
@@ -304,7 +303,7 @@ public sealed class LineChart : FrameworkElement
             gradient.Freeze();
             dc.DrawGeometry(gradient, null, area);
         }
-        dc.DrawGeometry(null, new WmPen(s.Brush, 1.85)
+        dc.DrawGeometry(null, new Pen(s.Brush, 1.85)
         {
             LineJoin = PenLineJoin.Round,
             StartLineCap = PenLineCap.Round,
@@ -333,9 +332,9 @@ public sealed class LineChart : FrameworkElement
         return colorBrush;
     }
 
-    private static WmPen FrozenPen(Brush brush, double thickness)
+    private static Pen FrozenPen(Brush brush, double thickness)
     {
-        var pen = new WmPen(brush, thickness);
+        var pen = new Pen(brush, thickness);
         pen.Freeze();
         return pen;
     }

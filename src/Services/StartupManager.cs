@@ -2,7 +2,6 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 using Microsoft.Win32;
-using IoPath = System.IO.Path;
 
 namespace SistemIzleyici.Services;
 
