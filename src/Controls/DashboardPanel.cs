@@ -108,12 +108,12 @@ public sealed class DashboardPanel : Panel
                 return;
             // Every card in a row gets the tallest card's height.
             var height = row.Max(r => r.Height);
-            foreach (var (_, Col, Span, _) in row)
+            foreach (var (_, column, span, _) in row)
             {
-                var x = Col * (colWidth + Gap);
+                var x = column * (colWidth + Gap);
                 // A span covers its columns plus the gaps between them. Span 2 with 241 px columns
                 // and a 12 px gap is 494 px wide.
-                var w = Span * colWidth + (Span - 1) * Gap;
+                var w = span * colWidth + (span - 1) * Gap;
                 rects.Add(new Rect(x, y, w, height));
             }
             y += height + Gap;

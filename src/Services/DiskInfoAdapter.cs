@@ -21,9 +21,9 @@ internal static class DiskInfoAdapter
             return Unreadable(hw.Name);
         }
 
-        DiskInfoToolkit.SmartInfo? z = s.Smart;
+        DiskInfoToolkit.SmartInfo? smart = s.Smart;
         // Without SMART data the list is empty, so every Raw lookup returns null.
-        List<DiskInfoToolkit.SmartAttribute> attributes = z?.SmartAttributes ?? [];
+        List<DiskInfoToolkit.SmartAttribute> attributes = smart?.SmartAttributes ?? [];
         ulong? Raw(Func<string, bool> nameMatches) =>
             attributes.FirstOrDefault(x => x.Info?.Name is { } n && nameMatches(n)) is { } hit
                 ? RawValue(hit.Attribute.RawValue)
@@ -37,9 +37,9 @@ internal static class DiskInfoAdapter
 
         // Readings out of range become null: life outside 0–100, temperature at 0 or below or at
         // 150 or above, and zero power-on hours.
-        int? life = z is { Life: >= 0 and <= 100 } d1 ? d1.Life : null;
-        int? temperature = z is { Temperature: > 0 and < 150 } d2 ? d2.Temperature : null;
-        ulong? powerOn = z is { DetectedPowerOnHours: > 0 } d3 ? d3.DetectedPowerOnHours : null;
+        int? life = smart is { Life: >= 0 and <= 100 } ? smart.Life : null;
+        int? temperature = smart is { Temperature: > 0 and < 150 } ? smart.Temperature : null;
+        ulong? powerOn = smart is { DetectedPowerOnHours: > 0 } ? smart.DetectedPowerOnHours : null;
 
         return new DiskInfo(
             Model: string.IsNullOrWhiteSpace(s.Model) ? hw.Name : s.Model.Trim(),
@@ -51,7 +51,7 @@ internal static class DiskInfoAdapter
             AvailableSpare: isNvme ? Raw(n => n.Equals("Available Spare", StringComparison.OrdinalIgnoreCase)) : null,
             AvailableSpareThreshold: isNvme ? Raw(n => n.Equals("Available Spare Threshold", StringComparison.OrdinalIgnoreCase)) : null,
             ReallocatedSectors: isNvme ? null : Raw(n => n.Contains("Reallocated Sector", StringComparison.OrdinalIgnoreCase)),
-            HostReadsGb: z?.HostReads, HostWritesGb: z?.HostWrites, PowerOnHours: powerOn,
+            HostReadsGb: smart?.HostReads, HostWritesGb: smart?.HostWrites, PowerOnHours: powerOn,
             SerialNumber: s.SerialNumber?.Trim());
     }
 

@@ -45,7 +45,7 @@ public sealed class DisksTabViewModel : TabViewModelBase
             DiskKind.Hdd => "HDD",
             _ => "—",
         };
-        string? link = d.IsUsb ? $"{type} · USB" : type;
+        string? kind = d.IsUsb ? $"{type} · USB" : type;
         var capacity = d.CapacityBytes is { } cap ? FormatCapacity(cap) : "—";
         var temp = d.Temperature is { } t ? $"{t} °C" : "—";
         var life = d.LifePercent is { } l ? $"%{l}" : "—";
@@ -54,7 +54,7 @@ public sealed class DisksTabViewModel : TabViewModelBase
         var read = d.HostReadsGb is { } r ? $"{r / 1000.0:0.00} TB" : "—";
         var hours = d.PowerOnHours is { } h ? $"{h:N0} saat" : "—";
 
-        return new DiskCard(d.Model, link, capacity, temp, health, healthBrush,
+        return new DiskCard(d.Model, kind, capacity, temp, health, healthBrush,
             life, written, read, hours,
             Pin("Temp"), Pin("Life"), Pin("Written"),
             Pin("Read"), Pin("Hours"));

@@ -37,7 +37,7 @@ public sealed class SettingsViewModel : INotifyPropertyChanged
     private const int MaxLog = 50;
 
     private readonly MainViewModel _main;
-    private readonly PanelSettings _s;
+    private readonly PanelSettings _settings;
 
     /// <summary>
     /// Labels use milliseconds below 1000, else whole seconds by integer division, so 1500 shows as
@@ -77,9 +77,9 @@ public sealed class SettingsViewModel : INotifyPropertyChanged
     public SettingsViewModel(MainViewModel main)
     {
         _main = main;
-        _s = main.Settings;
+        _settings = main.Settings;
         // The saved accent is applied on construction so the resource matches the setting.
-        ApplyAccent(_s.AccentColor);
+        ApplyAccent(_settings.AccentColor);
         TestAlert = new RelayCommand(_ => AddAlert(new AlertEntry(DateTime.Now, "Deneme uyarısı", "Uyarılar bu şekilde görünür.")));
         ClearLog = new RelayCommand(_ => AlertLog.Clear());
     }
@@ -88,12 +88,12 @@ public sealed class SettingsViewModel : INotifyPropertyChanged
 
     public int NetworkUnit
     {
-        get => _s.NetworkInBytes ? 1 : 0;
+        get => _settings.NetworkInBytes ? 1 : 0;
         set
         {
             // Only 0 and 1 are accepted, where 1 means bytes. A value equal to the current unit is
             // ignored.
-            if (value is not (0 or 1) || (value == 1) == _s.NetworkInBytes) return;
+            if (value is not (0 or 1) || (value == 1) == _settings.NetworkInBytes) return;
             _main.SetNetworkInBytes(value == 1);
             OnPropertyChanged();
         }
@@ -101,12 +101,12 @@ public sealed class SettingsViewModel : INotifyPropertyChanged
 
     public int UpdateIntervalMs
     {
-        get => _s.UpdateIntervalMs;
+        get => _settings.UpdateIntervalMs;
         set
         {
             // Only listed intervals are accepted; any other bound value is ignored.
-            if (value == _s.UpdateIntervalMs || !PanelSettings.IntervalChoices.Contains(value)) return;
-            _s.UpdateIntervalMs = value;
+            if (value == _settings.UpdateIntervalMs || !PanelSettings.IntervalChoices.Contains(value)) return;
+            _settings.UpdateIntervalMs = value;
             _main.ApplySampling();
             OnPropertyChanged();
         }
@@ -114,11 +114,11 @@ public sealed class SettingsViewModel : INotifyPropertyChanged
 
     public int HistoryMinutes
     {
-        get => _s.HistoryMinutes;
+        get => _settings.HistoryMinutes;
         set
         {
-            if (value == _s.HistoryMinutes || !PanelSettings.HistoryChoices.Contains(value)) return;
-            _s.HistoryMinutes = value;
+            if (value == _settings.HistoryMinutes || !PanelSettings.HistoryChoices.Contains(value)) return;
+            _settings.HistoryMinutes = value;
             _main.ApplySampling();
             OnPropertyChanged();
         }
@@ -126,13 +126,13 @@ public sealed class SettingsViewModel : INotifyPropertyChanged
 
     public string AccentColor
     {
-        get => _s.AccentColor;
+        get => _settings.AccentColor;
         set
         {
             // An invalid hex is rejected here, so the stored setting always holds a parseable
             // colour.
-            if (value is null || value == _s.AccentColor || !PanelSettings.IsHexColor(value)) return;
-            _s.AccentColor = value;
+            if (value is null || value == _settings.AccentColor || !PanelSettings.IsHexColor(value)) return;
+            _settings.AccentColor = value;
             ApplyAccent(value);
             Save();
         }
@@ -140,30 +140,30 @@ public sealed class SettingsViewModel : INotifyPropertyChanged
 
     public bool CloseToTray
     {
-        get => _s.CloseToTray;
-        set => Set(v => _s.CloseToTray = v, value);
+        get => _settings.CloseToTray;
+        set => Set(v => _settings.CloseToTray = v, value);
     }
 
     // --- alerts ---------------------------------------------------------------
 
-    private AlertSettings A => _s.Alerts;
+    private AlertSettings Alerts => _settings.Alerts;
 
-    public bool AlertsEnabled { get => A.Enabled; set => Set(v => A.Enabled = v, value); }
+    public bool AlertsEnabled { get => Alerts.Enabled; set => Set(v => Alerts.Enabled = v, value); }
 
-    public bool CpuTempEnabled { get => A.CpuTempEnabled; set => Set(v => A.CpuTempEnabled = v, value); }
-    public double CpuTempLimit { get => A.CpuTempLimit; set => Set(v => A.CpuTempLimit = v, value); }
-    public bool GpuTempEnabled { get => A.GpuTempEnabled; set => Set(v => A.GpuTempEnabled = v, value); }
-    public double GpuTempLimit { get => A.GpuTempLimit; set => Set(v => A.GpuTempLimit = v, value); }
-    public bool CpuLoadEnabled { get => A.CpuLoadEnabled; set => Set(v => A.CpuLoadEnabled = v, value); }
-    public double CpuLoadLimit { get => A.CpuLoadLimit; set => Set(v => A.CpuLoadLimit = v, value); }
-    public bool RamEnabled { get => A.RamEnabled; set => Set(v => A.RamEnabled = v, value); }
-    public double RamLimit { get => A.RamLimit; set => Set(v => A.RamLimit = v, value); }
+    public bool CpuTempEnabled { get => Alerts.CpuTempEnabled; set => Set(v => Alerts.CpuTempEnabled = v, value); }
+    public double CpuTempLimit { get => Alerts.CpuTempLimit; set => Set(v => Alerts.CpuTempLimit = v, value); }
+    public bool GpuTempEnabled { get => Alerts.GpuTempEnabled; set => Set(v => Alerts.GpuTempEnabled = v, value); }
+    public double GpuTempLimit { get => Alerts.GpuTempLimit; set => Set(v => Alerts.GpuTempLimit = v, value); }
+    public bool CpuLoadEnabled { get => Alerts.CpuLoadEnabled; set => Set(v => Alerts.CpuLoadEnabled = v, value); }
+    public double CpuLoadLimit { get => Alerts.CpuLoadLimit; set => Set(v => Alerts.CpuLoadLimit = v, value); }
+    public bool RamEnabled { get => Alerts.RamEnabled; set => Set(v => Alerts.RamEnabled = v, value); }
+    public double RamLimit { get => Alerts.RamLimit; set => Set(v => Alerts.RamLimit = v, value); }
     /// <summary>
     /// Slider values are rounded to whole seconds with banker's rounding, so 4.5 becomes 4 and 5.5
     /// becomes 6.
     /// </summary>
-    public double SustainSeconds { get => A.SustainSeconds; set => Set(v => A.SustainSeconds = (int)Math.Round(v), value); }
-    public double CooldownMinutes { get => A.CooldownMinutes; set => Set(v => A.CooldownMinutes = (int)Math.Round(v), value); }
+    public double SustainSeconds { get => Alerts.SustainSeconds; set => Set(v => Alerts.SustainSeconds = (int)Math.Round(v), value); }
+    public double CooldownMinutes { get => Alerts.CooldownMinutes; set => Set(v => Alerts.CooldownMinutes = (int)Math.Round(v), value); }
 
     public ICommand TestAlert { get; }
     public ICommand ClearLog { get; }
