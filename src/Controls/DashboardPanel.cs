@@ -70,8 +70,7 @@ public sealed class DashboardPanel : Panel
 
     private double ColumnWidthFor(double width)
     {
-        var columnWidth = System.Math.Max(0, (width - Gap * (Columns - 1)) / System.Math.Max(1, Columns));
-        return columnWidth;
+        return System.Math.Max(0, (width - Gap * (Columns - 1)) / System.Math.Max(1, Columns));
     }
 
     protected override Size MeasureOverride(Size available)
@@ -80,8 +79,7 @@ public sealed class DashboardPanel : Panel
         var width = double.IsInfinity(available.Width) ? 1200 : available.Width;
         var rects = Layout(width, true);
         // Height is the bottom of the last row without the trailing gap. With no children it is 0.
-        var size = new Size(width, rects.Count == 0 ? 0 : rects.Max(r => r.Bottom));
-        return size;
+        return new Size(width, rects.Count == 0 ? 0 : rects.Max(r => r.Bottom));
     }
 
     protected override Size ArrangeOverride(Size final)

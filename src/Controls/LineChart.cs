@@ -153,7 +153,7 @@ public sealed class LineChart : FrameworkElement
         // 200.
         if (double.IsFinite(Maximum) && Maximum > 0)
             return Maximum;
-        var seriesMax = (series.Select(s => s.Max() ?? 0).DefaultIfEmpty(0).Max());
+        var seriesMax = series.Select(s => s.Max() ?? 0).DefaultIfEmpty(0).Max();
         return NiceCeiling(System.Math.Max(seriesMax * 1.1, 1));
     }
 

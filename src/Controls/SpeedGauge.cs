@@ -109,8 +109,7 @@ public sealed class SpeedGauge : FrameworkElement
             {
                 // Every segment gets an equal share of the dial. For 75 on the bit scale: (4 +
                 // 25/50) / 8 = 0.5625, which is 286.9° on the dial.
-                var t = (i - 1 + (value - ticks[i - 1]) / (ticks[i] - ticks[i - 1])) / (ticks.Length - 1);
-                return t;
+                return (i - 1 + (value - ticks[i - 1]) / (ticks[i] - ticks[i - 1])) / (ticks.Length - 1);
             }
         }
         return 1;

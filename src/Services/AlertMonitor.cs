@@ -14,13 +14,13 @@ public sealed class AlertMonitor
         rules =
         [
             new("CpuTemp", "İşlemci sıcaklığı yüksek", "°C", s => s.CpuTempEnabled, s => s.CpuTempLimit,
-                h => h.CpuTemp is { } v ? v : (double?)null),
+                h => h.CpuTemp),
             new("GpuTemp", "Ekran kartı sıcaklığı yüksek", "°C", s => s.GpuTempEnabled, s => s.GpuTempLimit,
-                h => h.GpuTemp is { } v ? v : (double?)null),
+                h => h.GpuTemp),
             new("CpuLoad", "İşlemci kullanımı yüksek", "%", s => s.CpuLoadEnabled, s => s.CpuLoadLimit,
-                h => h.CpuLoad is { } v ? v : (double?)null),
+                h => h.CpuLoad),
             new("Ram", "Bellek kullanımı yüksek", "%", s => s.RamEnabled, s => s.RamLimit,
-                h => h.RamUsedGb is { } used && h.RamTotalGb is { } total && total > 0 ? (double)(used / total * 100f) : null)
+                h => h.RamUsedGb is { } used && h.RamTotalGb is { } total && total > 0 ? used / total * 100f : null)
         ];
     }
 

@@ -113,7 +113,7 @@ public sealed record MotherboardInfo(
             type0?.String(4), type0?.String(5), FormatDate(date), biosRelease,
             type1?.String(4), type1?.String(5), type1?.String(26), type1?.String(25),
             type4?.String(4), type4?.String(16),
-            ext > 0 ? (int)ext.Value : (int?)null,
+            ext > 0 ? ext : null,
             slots);
     }
 

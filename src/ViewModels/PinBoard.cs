@@ -79,7 +79,7 @@ public sealed class PinBoard
     }
 
     /// <summary>Sabitli maddeler arasında v2 disk kimliği var mı?</summary>
-    public bool HasDiskPins => _ids.Any(id => id.StartsWith("Disk|v2|", System.StringComparison.Ordinal));
+    public bool HasDiskPins => _ids.Any(id => id.StartsWith(PinCatalog.DiskPrefix, System.StringComparison.Ordinal));
 
     /// <summary>Şu an kullanılabilir olan sabitli kimlikler, sabitleme sırasıyla.</summary>
     public List<string> Visible() => _ids.Where(_isAvailable).ToList();
